@@ -217,6 +217,7 @@ namespace SkyDrive
                     default:
                         ParameterizedThreadStart ParStart = new ParameterizedThreadStart(ThreadProc);
                         Thread myThread = new Thread(ParStart);
+                        myThread.SetApartmentState(ApartmentState.STA);
                         myThread.Start(cpdata);
                         break;
                 }
@@ -298,5 +299,11 @@ namespace SkyDrive
     class BrowseJsonInfo
     {
         public JsonData[] data { set; get; }
+    }
+
+    class JsonData
+    {
+        public string id, name, type, updated_time;
+        public long size;
     }
 }
