@@ -7,7 +7,7 @@ PROC = CFUNCTYPE(c_ssize_t, c_ssize_t, c_uint, c_ssize_t, c_void_p)
 
 
 class COPYDATASTRUCT(Structure):
-    _pack_, _fields_ = 1, [('dwData', c_ssize_t), ('cbData', c_int), ('lpData', c_void_p)]
+    _fields_ = [('dwData', c_ssize_t), ('cbData', c_int), ('lpData', c_void_p)]
 
 
 class WNDCLASS(Structure):

@@ -10,9 +10,7 @@
 
 typedef intptr_t (*WNDPROC)(intptr_t, unsigned, intptr_t, intptr_t);
 typedef struct { unsigned style; WNDPROC proc; int extra[2]; void *handles[4]; char *menu, *name; } WNDCLASS;
-#pragma pack(push, 1)
 typedef struct { intptr_t data; int size; char *ptr; } COPYDATASTRUCT;
-#pragma pack(pop)
 typedef struct { unsigned msg; intptr_t wparam; COPYDATASTRUCT cds; } HEAD;
 
 /* 窗口类和窗口的表，句柄是序号加一 */
