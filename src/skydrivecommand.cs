@@ -63,7 +63,7 @@ namespace SkyDrive
             IntPtr ptrFrm = GetDllMessageID();
 
             //转化数据
-            Byte[] sarr = System.Text.Encoding.Unicode.GetBytes(strMsg);
+            Byte[] sarr = System.Text.Encoding.Unicode.GetBytes(strMsg + "\0");
             int nLen = sarr.Length;
             COPYDATASTRUCT cds;
             cds.dwData = (IntPtr)(messageID);

@@ -17,7 +17,7 @@ class WNDCLASS(Structure):
 @PROC
 def window_procedure(hwnd, msg, wparam, lparam):
     cds = COPYDATASTRUCT.from_address(lparam)
-    print('0x%x %s' % (cds.dwData, string_at(cds.lpData, cds.cbData).decode('utf-16-le')), flush=True)
+    print('0x%x %s' % (cds.dwData, string_at(cds.lpData, cds.cbData - 2).decode('utf-16-le')), flush=True)
     os._exit(0)
 
 
@@ -26,7 +26,7 @@ user32.CreateWindowEx(0, b'SkyDriveDllClass', b'SkyDriveDllName')
 backend = user32.FindWindow(b'SkyDriveExeClass', b'SkyDriveExeName')
 if not backend:
     sys.exit('no back end runs')
-data = sys.argv[2].encode('utf-16-le')
+data = (sys.argv[2] + '\0').encode('utf-16-le')
 cds = COPYDATASTRUCT(int(sys.argv[1], 16), len(data), cast(data, c_void_p))
 threading.Thread(target=user32.SendMessage, args=(c_ssize_t(backend), 0x4A, 0, byref(cds)), daemon=True).start()
 threading.Event().wait(5)

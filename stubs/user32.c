@@ -42,7 +42,7 @@ static int open_socket(intptr_t hwnd, int listening)
     return fd;
 }
 
-/* 每条消息在自己的线程上交给窗口过程 */
+/* 每条消息在自己的线程上交给窗口过程；数据后不补零 */
 static void *serve(void *arg)
 {
     intptr_t hwnd = (intptr_t)arg, result = 0;
@@ -52,7 +52,7 @@ static void *serve(void *arg)
     pthread_create(&t, NULL, serve, arg);
     pthread_detach(t);
     if (recv(fd, &h, sizeof h, MSG_WAITALL) == sizeof h
-        && recv(fd, h.cds.ptr = calloc(h.cds.size + 2, 1), h.cds.size, MSG_WAITALL) == h.cds.size)
+        && recv(fd, h.cds.ptr = memset(calloc(h.cds.size + 4, 1), 1, h.cds.size + 2), h.cds.size, MSG_WAITALL) == h.cds.size)
         result = procs[hwnd - 1](hwnd, h.msg, h.wparam, (intptr_t)&h.cds);
     send(fd, &result, sizeof result, MSG_NOSIGNAL);
     free(h.cds.ptr);

@@ -41,7 +41,7 @@ namespace SkyDrive
         static string Call(int command, string text)
         {
             answer = null;
-            Send.COPYDATASTRUCT cds = new Send.COPYDATASTRUCT { dwData = (IntPtr)command, cbData = text.Length * 2, lpData = text };
+            Send.COPYDATASTRUCT cds = new Send.COPYDATASTRUCT { dwData = (IntPtr)command, cbData = text.Length * 2 + 2, lpData = text };
             Send.SendMessage(Send.FindWindow(Regist.SKYDRIVE_EXE_CLASS, Regist.SKYDRIVE_EXE_NAME), Send.WM_COPYDATA, IntPtr.Zero, ref cds);
             SpinWait.SpinUntil(() => answer != null, 10000);
             return answer;
