@@ -48,7 +48,7 @@ namespace SkyDrive
         public static extern IntPtr ChangeWindowMessageFilter(uint message, uint dwFlag);
         #endregion
 
-        private IntPtr GetDllMessageID()
+        private IntPtr GetDllWindow()
         {
             //根据类名和窗体名获取句柄
             IntPtr ifptr = FindWindow(SKYDRIVE_DLL_CLASS, SKYDRIVE_DLL_NAME);
@@ -60,7 +60,7 @@ namespace SkyDrive
         public void SendCopyData(int messageID, string strMsg)
         {
             //init
-            IntPtr ptrFrm = GetDllMessageID();
+            IntPtr ptrFrm = GetDllWindow();
 
             //转化数据
             Byte[] sarr = System.Text.Encoding.Unicode.GetBytes(strMsg + "\0");
