@@ -51,9 +51,7 @@ namespace SkyDrive
         private IntPtr GetDllWindow()
         {
             //根据类名和窗体名获取句柄
-            IntPtr ifptr = FindWindow(SKYDRIVE_DLL_CLASS, SKYDRIVE_DLL_NAME);
-
-            return ifptr;
+            return FindWindow(SKYDRIVE_DLL_CLASS, SKYDRIVE_DLL_NAME);
         }
 
         //传递数据
@@ -63,12 +61,10 @@ namespace SkyDrive
             IntPtr ptrFrm = GetDllWindow();
 
             //转化数据
-            Byte[] sarr = System.Text.Encoding.Unicode.GetBytes(strMsg + "\0");
-            int nLen = sarr.Length;
             COPYDATASTRUCT cds;
-            cds.dwData = (IntPtr)(messageID);
+            cds.dwData = (IntPtr)messageID;
             cds.lpData = strMsg;
-            cds.cbData = nLen;
+            cds.cbData = Encoding.Unicode.GetBytes(strMsg + "\0").Length;
 
             //发送消息
             if (ptrFrm != IntPtr.Zero)
@@ -215,8 +211,7 @@ namespace SkyDrive
                         interfaceSkyDriveFunc.Rename(strmsg);
                         break;
                     default:
-                        ParameterizedThreadStart ParStart = new ParameterizedThreadStart(ThreadProc);
-                        Thread myThread = new Thread(ParStart);
+                        Thread myThread = new Thread(ThreadProc);
                         myThread.SetApartmentState(ApartmentState.STA);
                         myThread.Start(cpdata);
                         break;
